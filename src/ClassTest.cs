@@ -29,7 +29,7 @@ namespace Calranex.Automation.Test.Solution.HermesServer
                     SocketClient client = new SocketClient();
                     // Stop requests go to port 20482, while assignments and exit go to 20481.
                     client.port = 20482;
-                    client.Send("test-host-1.example", "stop public");
+                    client.Send("test-host-1.example", "stop owner:public");
                 }
                 else if(line == "exit")
                 {

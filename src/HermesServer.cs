@@ -54,7 +54,7 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 		{
 			string currentDirectory = System.Reflection.Assembly.GetExecutingAssembly().Location;
 			currentDirectory = Path.GetDirectoryName(currentDirectory);
-			currentDirectory += "\\assemblies";
+			currentDirectory = Path.Combine(currentDirectory, "assemblies");
 			string[] files = Directory.GetFiles(currentDirectory,"*.dll",SearchOption.TopDirectoryOnly);
 			foreach(string file in files)
 			{
@@ -95,7 +95,7 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 
 		private void UpdateAssemblyInfo(string directory, string path, DateTime lastModify)
 		{
-			Assembly ass = Assembly.LoadFile(String.Format("{0}\\{1}",directory,path));
+			Assembly ass = Assembly.LoadFile(Path.Combine(directory,path));
 			Type[] ts = ass.GetTypes();
 			string featurename = "";
 			int tfid = 0;
@@ -237,6 +237,7 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 				if(taskinfo.TestResult.Count > 0)
 				{
 					this.FinishTask(taskinfo);
+					this.tasks.RemoveTask(taskinfo.taskid);
 				}
 				else
 				{
@@ -797,6 +798,7 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 					if(type == "feature")
 					{
 						string[] tempstr = onevalue[1].Split(',');
+						AssignTestCase(tempstr, this.testcaseinfo, ref testcases);
 					}
 					else if(type == "testcases")
 					{
@@ -842,6 +844,19 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 			foreach(int str in testcases.Keys)
 			{
 				targets.Add(str);
+			}
+		}
+		/// <summary>
+		/// add the testcases whose feature is one of the given features
+		/// </summary>
+		private void AssignTestCase(string[] features, Hashtable testcases, ref ArrayList targets)
+		{
+			foreach(int str in testcases.Keys)
+			{
+				if(Array.IndexOf(features, ((TestCaseInfo)testcases[str]).friendlyname) > -1)
+				{
+					targets.Add(str);
+				}
 			}
 		}
 		/// <summary>
@@ -1059,6 +1074,11 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 		}
 		public void closeClient(string host)
 		{
+			ClientInfo ci = this.clients.GetClient(host);
+			lock(this.clients.objClientLock)
+			{
+				this.clients.clients.Remove(ci);
+			}
 		}
 
 		#region core class used in this class

@@ -1,0 +1,103 @@
+using System;
+using Xunit;
+
+namespace Calranex.Automation.Test.Solution.HermesServer.Tests
+{
+	/// <summary>
+	/// tasks run on the test host stand-in, stopped, and the server's end.
+	/// </summary>
+	public class TaskTests
+	{
+		private const string enddate = "select ttTaskEndDate from TestTaskTable where ttTaskId = @value";
+
+		[Theory]
+		[InlineData("type:testcases|value:1,2,3|mode:redundant")]
+		[InlineData("type:testcases|value:1,2,3")]
+		[InlineData("type:feature|value:Sample")]
+		public void AssignedCasesRunOnTheHostAndTheirResultsAreStored(string cases)
+		{
+			using(Hermes hermes = new Hermes(true))
+			{
+				string reply = hermes.Send(20481, "assign owner:runner|" + cases + "|count:1");
+				int taskid = int.Parse(reply.Substring(reply.IndexOf("taskid:") + 7));
+				Assert.Equal("assignclient succeeded", hermes.Send(20481, "assignclients owner:runner|clients:" + Hermes.host));
+				Hermes.WaitFor(() => Hermes.Scalar(enddate, taskid) != null);
+				Assert.Equal("1:pass,2:fail,3:pass", Hermes.Results(taskid));
+				Assert.EndsWith("|occupied@False", hermes.Send(20481, "list"));
+			}
+		}
+
+		[Fact]
+		public void AssignClientsForAnOwnerWithoutTaskFails()
+		{
+			using(Hermes hermes = new Hermes(false))
+			{
+				Assert.Equal("assignclient failed", hermes.Send(20481, "assignclients owner:nobody|clients:" + Hermes.host));
+			}
+		}
+
+		[Fact]
+		public void ATaskWithAnIntervalWaitsBeforeItRuns()
+		{
+			using(Hermes hermes = new Hermes(true))
+			{
+				int taskid = Int32.Parse(hermes.Send(20481, "assign owner:later|type:testcases|value:1|interval:1|count:1").Split(':')[2]);
+				Assert.Equal("assignclient succeeded", hermes.Send(20481, "assignclients taskid:" + taskid + "|clients:" + Hermes.host));
+				System.Threading.Thread.Sleep(1000);
+				Assert.Equal("query taskid:" + taskid + "|status:idle", hermes.Send(20481, "query taskid:" + taskid));
+				Assert.EndsWith("|occupied@True", hermes.Send(20481, "list"));
+			}
+		}
+
+		[Theory]
+		[InlineData("owner:stopper", "1,2,3", "1:pass,2:fail")]
+		[InlineData("taskid:", "3", null)]
+		public void StopKeepsTheResultsSoFarAndStopsTheHost(string target, string cases, string results)
+		{
+			using(Hermes hermes = new Hermes(true))
+			{
+				int taskid = hermes.Assign("stopper", cases);
+				hermes.Send(20481, "assignclients owner:stopper|clients:" + Hermes.host);
+				Hermes.WaitFor(() => hermes.Send(20481, "query taskid:" + taskid).Contains("@3|"));
+				Assert.Equal("stop taskid:" + taskid, hermes.Send(20482, "stop " + target + (target == "taskid:" ? taskid.ToString() : "")));
+				Assert.Equal("query status:complete", hermes.Send(20481, "query owner:stopper"));
+				System.Threading.Thread.Sleep(2500);
+				Assert.Equal(results, Hermes.Results(taskid));
+				Assert.Equal(results != null, Hermes.Scalar(enddate, taskid) != null);
+				Assert.EndsWith("|occupied@False", hermes.Send(20481, "list"));
+			}
+		}
+
+		[Fact]
+		public void ExitEndsTheServer()
+		{
+			using(Hermes hermes = new Hermes(false))
+			{
+				hermes.Send(20481, "exit");
+				Assert.True(hermes.server.WaitForExit(10000));
+			}
+		}
+
+		[Fact]
+		public void SimStopAndExitAtTheConsole()
+		{
+			using(Hermes hermes = new Hermes(true))
+			{
+				const string last = "select max(ttTaskId) from TestTaskTable where ttTaskOwner = @value";
+				hermes.server.StandardInput.WriteLine("sim");
+				Hermes.WaitFor(() => hermes.Send(20481, "query owner:public").StartsWith("query taskid"));
+				int simulated = (int)Hermes.Scalar(last, "public");
+				Hermes.WaitFor(() => Hermes.Scalar(enddate, simulated) != null);
+				Assert.Equal("1:pass,2:fail,3:pass", Hermes.Results(simulated));
+				hermes.server.StandardInput.WriteLine("sim");
+				Hermes.WaitFor(() => hermes.Send(20481, "query owner:public").Contains("@3|"));
+				int stopped = (int)Hermes.Scalar(last, "public");
+				hermes.server.StandardInput.WriteLine("stop");
+				Hermes.WaitFor(() => hermes.Send(20481, "query owner:public") == "query status:complete");
+				Assert.Equal("1:pass,2:fail", Hermes.Results(stopped));
+				hermes.server.StandardInput.WriteLine("exit");
+				Assert.True(hermes.server.WaitForExit(10000));
+			}
+		}
+	}
+}
