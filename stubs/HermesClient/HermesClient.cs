@@ -56,6 +56,7 @@ namespace Calranex.Automation.Test.Solution.HermesClient
 				values[pair[0]] = pair[1];
 			}
 			stopped.Reset();
+			Console.WriteLine(cmd);
 			Task<string> run = Task.Run(() => Run((string)values["assembly"], (string)values["testcase"]));
 			if(WaitHandle.WaitAny(new WaitHandle[] { stopped, ((IAsyncResult)run).AsyncWaitHandle }) == 0)
 			{

@@ -24,16 +24,17 @@ namespace Calranex.Automation.Test.Solution.HermesServer.Tests
 		public static string bin = Output("src");
 		public Process server;
 		private Process client;
+		private StringBuilder clientoutput = new StringBuilder();
 
 		public Hermes(bool withclient)
 		{
 			try
 			{
-				server = Start(Path.Combine(bin, "HermesServer.dll"));
+				server = Start(Path.Combine(bin, "HermesServer.dll"), null);
 				WaitFor(() => Send(20481, "listtask") != null);
 				if(withclient)
 				{
-					client = Start(Path.Combine(Output("stubs/HermesClient"), "HermesClient.dll") + " " + host + " 20491 20492 " + Path.Combine(bin, "assemblies"));
+					client = Start(Path.Combine(Output("stubs/HermesClient"), "HermesClient.dll") + " " + host + " 20491 20492 " + Path.Combine(bin, "assemblies"), (sender, e) => { lock(clientoutput) { clientoutput.AppendLine(e.Data); } });
 					WaitFor(() => Send(20481, "list").Contains("host@" + host + "|"));
 				}
 			}
@@ -56,12 +57,14 @@ namespace Calranex.Automation.Test.Solution.HermesServer.Tests
 			}
 			return dir;
 		}
-		private static Process Start(string arguments)
+		private static Process Start(string arguments, DataReceivedEventHandler output)
 		{
-			ProcessStartInfo info = new ProcessStartInfo("dotnet", arguments);
-			info.RedirectStandardInput = true;
-			info.RedirectStandardOutput = true;
-			Process p = Process.Start(info);
+			Process p = new Process();
+			p.StartInfo = new ProcessStartInfo("dotnet", arguments);
+			p.StartInfo.RedirectStandardInput = true;
+			p.StartInfo.RedirectStandardOutput = true;
+			p.OutputDataReceived += output;
+			p.Start();
 			p.BeginOutputReadLine();
 			return p;
 		}
@@ -83,6 +86,16 @@ namespace Calranex.Automation.Test.Solution.HermesServer.Tests
 			catch(SocketException)
 			{
 				return null;
+			}
+		}
+		/// <summary>
+		/// whether the test host has begun to run the task's test case.
+		/// </summary>
+		public bool Runs(int taskid, int testcase)
+		{
+			lock(clientoutput)
+			{
+				return clientoutput.ToString().Contains(String.Format("taskid:{0}|testcase:{1}", taskid, testcase));
 			}
 		}
 		/// <summary>

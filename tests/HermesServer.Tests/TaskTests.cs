@@ -58,7 +58,7 @@ namespace Calranex.Automation.Test.Solution.HermesServer.Tests
 			{
 				int taskid = hermes.Assign("stopper", cases);
 				hermes.Send(20481, "assignclients owner:stopper|clients:" + Hermes.host);
-				Hermes.WaitFor(() => hermes.Send(20481, "query taskid:" + taskid).Contains("@3|"));
+				Hermes.WaitFor(() => hermes.Runs(taskid, 3));
 				Assert.Equal("stop taskid:" + taskid, hermes.Send(20482, "stop " + target + (target == "taskid:" ? taskid.ToString() : "")));
 				Assert.Equal("query status:complete", hermes.Send(20481, "query owner:stopper"));
 				System.Threading.Thread.Sleep(2500);
@@ -90,8 +90,9 @@ namespace Calranex.Automation.Test.Solution.HermesServer.Tests
 				Hermes.WaitFor(() => Hermes.Scalar(enddate, simulated) != null);
 				Assert.Equal("1:pass,2:fail,3:pass", Hermes.Results(simulated));
 				hermes.server.StandardInput.WriteLine("sim");
-				Hermes.WaitFor(() => hermes.Send(20481, "query owner:public").Contains("@3|"));
+				Hermes.WaitFor(() => (int)Hermes.Scalar(last, "public") > simulated);
 				int stopped = (int)Hermes.Scalar(last, "public");
+				Hermes.WaitFor(() => hermes.Runs(stopped, 3));
 				hermes.server.StandardInput.WriteLine("stop");
 				Hermes.WaitFor(() => hermes.Send(20481, "query owner:public") == "query status:complete");
 				Assert.Equal("1:pass,2:fail", Hermes.Results(stopped));
