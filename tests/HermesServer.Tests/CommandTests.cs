@@ -36,8 +36,8 @@ namespace Calranex.Automation.Test.Solution.HermesServer.Tests
 		{
 			using(Hermes hermes = new Hermes(false))
 			{
-				int first = hermes.Assign("lister", "1");
-				int second = hermes.Assign("other", "2");
+				int first = hermes.Assign("lister", "value:1");
+				int second = hermes.Assign("other", "value:2");
 				Assert.Equal(String.Format("listtask taskid:{0}|owner:lister,taskid:{1}|owner:other", first, second), hermes.Send(20481, "listtask"));
 				Assert.Equal(String.Format("listtaskbyowner taskid:{0}|owner:other", second), hermes.Send(20481, "listtaskbyowner owner:other"));
 			}
@@ -48,7 +48,7 @@ namespace Calranex.Automation.Test.Solution.HermesServer.Tests
 		{
 			using(Hermes hermes = new Hermes(true))
 			{
-				int taskid = hermes.Assign("asker", "1,3");
+				int taskid = hermes.Assign("asker", "value:1,3");
 				hermes.Send(20481, "assignclients owner:asker|clients:" + Hermes.host);
 				string running = String.Format("query taskid:{0}|status:running|statuslist:{1}@3|percent:50", taskid, Hermes.host);
 				Hermes.WaitFor(() => hermes.Send(20481, "query owner:asker") == running);

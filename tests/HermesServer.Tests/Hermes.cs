@@ -99,11 +99,11 @@ namespace Calranex.Automation.Test.Solution.HermesServer.Tests
 			}
 		}
 		/// <summary>
-		/// assigns the cases to owner and returns the new task's id.
+		/// assigns to owner what values name, once, and returns the new task's id.
 		/// </summary>
-		public int Assign(string owner, string cases)
+		public int Assign(string owner, string values)
 		{
-			string reply = Send(20481, "assign owner:" + owner + "|type:testcases|value:" + cases + "|count:1");
+			string reply = Send(20481, "assign owner:" + owner + "|" + values + "|count:1");
 			return int.Parse(Regex.Match(reply, @"^assign result:complete\|taskid:(\d+)$").Groups[1].Value);
 		}
 		public static object Scalar(string sql, object value)

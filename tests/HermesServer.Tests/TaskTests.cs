@@ -11,19 +11,18 @@ namespace Calranex.Automation.Test.Solution.HermesServer.Tests
 		private const string enddate = "select ttTaskEndDate from TestTaskTable where ttTaskId = @value";
 
 		[Theory]
-		[InlineData("type:testcases|value:1,2,3|mode:redundant")]
-		[InlineData("type:testcases|value:1,2,3")]
+		[InlineData("value:1,2,3|mode:redundant")]
+		[InlineData("value:1,2,3")]
 		[InlineData("type:feature|value:Sample")]
-		public void AssignedCasesRunOnTheHostAndTheirResultsAreStored(string cases)
+		public void AssignedCasesRunOnTheHostAndTheirResultsAreStored(string values)
 		{
 			using(Hermes hermes = new Hermes(true))
 			{
-				string reply = hermes.Send(20481, "assign owner:runner|" + cases + "|count:1");
-				int taskid = int.Parse(reply.Substring(reply.IndexOf("taskid:") + 7));
+				int taskid = hermes.Assign("runner", values);
 				Assert.Equal("assignclient succeeded", hermes.Send(20481, "assignclients owner:runner|clients:" + Hermes.host));
-				Hermes.WaitFor(() => Hermes.Scalar(enddate, taskid) != null);
+				Hermes.WaitFor(() => hermes.Send(20481, "list").EndsWith("|occupied@False"));
 				Assert.Equal("1:pass,2:fail,3:pass", Hermes.Results(taskid));
-				Assert.EndsWith("|occupied@False", hermes.Send(20481, "list"));
+				Assert.NotNull(Hermes.Scalar(enddate, taskid));
 			}
 		}
 
@@ -41,7 +40,7 @@ namespace Calranex.Automation.Test.Solution.HermesServer.Tests
 		{
 			using(Hermes hermes = new Hermes(true))
 			{
-				int taskid = Int32.Parse(hermes.Send(20481, "assign owner:later|type:testcases|value:1|interval:1|count:1").Split(':')[2]);
+				int taskid = hermes.Assign("later", "value:1|interval:1");
 				Assert.Equal("assignclient succeeded", hermes.Send(20481, "assignclients taskid:" + taskid + "|clients:" + Hermes.host));
 				System.Threading.Thread.Sleep(1000);
 				Assert.Equal("query taskid:" + taskid + "|status:idle", hermes.Send(20481, "query taskid:" + taskid));
@@ -50,8 +49,8 @@ namespace Calranex.Automation.Test.Solution.HermesServer.Tests
 		}
 
 		[Theory]
-		[InlineData("owner:stopper", "1,2,3", "1:pass,2:fail")]
-		[InlineData("taskid:", "3", null)]
+		[InlineData("owner:stopper", "value:1,2,3", "1:pass,2:fail")]
+		[InlineData("taskid:", "value:3", null)]
 		public void StopKeepsTheResultsSoFarAndStopsTheHost(string target, string cases, string results)
 		{
 			using(Hermes hermes = new Hermes(true))
@@ -87,8 +86,7 @@ namespace Calranex.Automation.Test.Solution.HermesServer.Tests
 				hermes.server.StandardInput.WriteLine("sim");
 				Hermes.WaitFor(() => hermes.Send(20481, "query owner:public").StartsWith("query taskid"));
 				int simulated = (int)Hermes.Scalar(last, "public");
-				Hermes.WaitFor(() => Hermes.Scalar(enddate, simulated) != null);
-				Assert.Equal("1:pass,2:fail,3:pass", Hermes.Results(simulated));
+				Hermes.WaitFor(() => Hermes.Results(simulated) == "1:pass,2:fail,3:pass");
 				hermes.server.StandardInput.WriteLine("sim");
 				Hermes.WaitFor(() => (int)Hermes.Scalar(last, "public") > simulated);
 				int stopped = (int)Hermes.Scalar(last, "public");
