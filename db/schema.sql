@@ -6,13 +6,14 @@ CREATE USER IF NOT EXISTS 'hermes'@'127.0.0.1' IDENTIFIED BY 'hermes';
 GRANT ALL ON hermes.* TO 'hermes'@'localhost', 'hermes'@'127.0.0.1';
 USE hermes;
 
--- tfId stays out of value lists: "insert into TestFeatureTable values(5 values)"
+-- tfId stays out of value lists: "insert into TestFeatureTable values(5 values)"; tfLastUpdateDate is
+-- the DLL's time as text to the 100 ns tick, so that an unchanged DLL is not newer than its registration
 CREATE TABLE IF NOT EXISTS TestFeatureTable
 (
 	tfId INT AUTO_INCREMENT PRIMARY KEY INVISIBLE,
 	tfName VARCHAR(255),
 	tfDescription VARCHAR(1024),
-	tfLastUpdateDate DATETIME(6),
+	tfLastUpdateDate VARCHAR(27),
 	tfAssemblyName VARCHAR(255),
 	tfClassName VARCHAR(255)
 );

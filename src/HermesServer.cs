@@ -1074,11 +1074,6 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 		}
 		public void closeClient(string host)
 		{
-			ClientInfo ci = this.clients.GetClient(host);
-			lock(this.clients.objClientLock)
-			{
-				this.clients.clients.Remove(ci);
-			}
 		}
 
 		#region core class used in this class

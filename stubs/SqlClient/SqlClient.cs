@@ -94,6 +94,11 @@ namespace System.Data.SqlClient
 		}
 		public void AddWithValue(string name, object value)
 		{
+			//MariaDB's DATETIME holds microseconds and a file's time 100 ns ticks: such a time goes as text to the tick
+			if(value is DateTime)
+			{
+				value = ((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss.fffffff", Globalization.CultureInfo.InvariantCulture);
+			}
 			parameters.AddWithValue(name, value);
 		}
 	}

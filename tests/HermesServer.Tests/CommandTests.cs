@@ -63,12 +63,15 @@ namespace Calranex.Automation.Test.Solution.HermesServer.Tests
 		{
 			using(Hermes hermes = new Hermes(false))
 			{
+				const string registration = "select concat(tfId, '@', tfLastUpdateDate) from TestFeatureTable where tfAssemblyName = @value";
+				object unchanged = Hermes.Scalar(registration, "SampleTests.dll");
+				Assert.Equal("updateassemblyinfo result:done", hermes.Send(20481, "updateassemblyinfo"));
+				Assert.Equal(unchanged, Hermes.Scalar(registration, "SampleTests.dll"));
 				string sample = Path.Combine(Hermes.bin, "assemblies", "SampleTests.dll");
 				DateTime changed = DateTime.Now;
 				File.SetLastWriteTime(sample, changed);
 				Assert.Equal("updateassemblyinfo result:done", hermes.Send(20481, "updateassemblyinfo"));
-				DateTime registered = (DateTime)Hermes.Scalar("select max(tfLastUpdateDate) from TestFeatureTable where tfAssemblyName = @value", "SampleTests.dll");
-				Assert.True((changed - registered).TotalMilliseconds < 1);
+				Assert.Equal(changed, Convert.ToDateTime(Hermes.Scalar("select tfLastUpdateDate from TestFeatureTable where tfAssemblyName = @value", "SampleTests.dll")));
 				Assert.Equal("Sample:1,2,3", Hermes.Scalar(feature, "SampleTests.dll"));
 			}
 		}
