@@ -9,12 +9,16 @@ namespace Calranex.Automation.Test.Solution.HermesServer
         {
             HermesServer obj = new HermesServer();
             obj.Start();
-            // The loop ends only once the server reports it is no longer running, so "exit" stops
-            // the harness indirectly; a null line from closed input matches no command and the
-            // loop keeps reading.
+            // The loop ends once the server reports it is no longer running, so "exit" stops
+            // the harness indirectly; closed input ends the loop too, and the server runs on until
+            // "exit" reaches port 20481.
             while (obj.Running)
             {
                 string line = Console.ReadLine();
+                if (line == null)
+                {
+                    break;
+                }
 
                 if (line == "sim")
                 {

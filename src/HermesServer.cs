@@ -78,6 +78,7 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 				{
 					UpdateAssemblyInfo(currentDirectory,fi.Name,fi.LastWriteTime);
 				}
+				dr.Close();
 			}
 		}
 		/// <summary>
@@ -125,6 +126,7 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 						hs.Add("tfClassName",tfClassName);
 						SqlDataReader sqlReader = sql.ExecuteSqlReader(sbinsert.ToString(), hs);
 						if(sqlReader.Read()) tfid = int.Parse(sqlReader[0].ToString());
+						sqlReader.Close();
 						break;
 					}
 				}
@@ -171,6 +173,7 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 				}
 				testcaseinfo.Add((int)dr["tcId"],newtc);
 			}
+			dr.Close();
 		}
 		public bool Running
 		{
@@ -230,11 +233,15 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 				{
 					taskinfo = this.tasks.GetExistingTask(int.Parse(target[1]));
 				}
+				if(taskinfo == null)
+				{
+					return;
+				}
 				foreach(string host in taskinfo.hosts)
 				{
 					this.sendCommand(host, "stop","");
 				}
-				if(taskinfo.TestResult.Count > 0)
+				if(taskinfo.TestResult.Count + taskinfo.insertedresults > 0)
 				{
 					this.FinishTask(taskinfo);
 					this.tasks.RemoveTask(taskinfo.taskid);
@@ -343,7 +350,8 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 			sqlInstance.Insert("testresulttable",results);
 			foreach(Hashtable hinstance in results)
 			{
-				history.Add(hinstance["trTestid"],hinstance["trTesthost"]);
+				string index = string.Format("{0}@{1}", hinstance["trTestid"],hinstance["trTesthost"]);
+				if(!history.ContainsKey(index)) history.Add(index, 1);
 			}
 			results.Clear();
 		}
@@ -414,6 +422,7 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 				Console.WriteLine(this.tasks.GetFirstTask("public"));
 				Console.WriteLine(htResult["trTesttaskid"]);
 				Console.WriteLine("fatal error!");
+				return;
 			}
 			lock(objResultLock)
 			{
@@ -430,7 +439,7 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 				}
 			}
 
-			if(taskinstance.TestResult.Count == taskinstance.totaltestcasesnumber)
+			if(taskinstance.TestResult.Count + taskinstance.insertedresults == taskinstance.totaltestcasesnumber)
 			{
 				this.FinishTask(taskinstance);
 				this.tasks.RemoveTask(taskinstance.taskid);
@@ -439,6 +448,7 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 			{
 				if(taskinstance.TestResult.Count > 99)
 				{
+					taskinstance.insertedresults += taskinstance.TestResult.Count;
 					this.InsertResults(new TempSql(), taskinstance.TestResult, ref taskinstance.completeHistory);
 				}
 				DispatchTask dt = new DispatchTask();
@@ -598,8 +608,10 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 				ArrayList clienttasks = this.tasks.ListTasksByOwner(owner[1]);
 				StringBuilder sbb = new StringBuilder();
 				sbb.Append("listtaskbyowner ");
+				int counter = 0;
 				foreach(TaskInfo task in clienttasks)
 				{
+					if(counter++ > 0)sbb.Append(",");
 					sbb.Append("taskid:");
 					sbb.Append(task.taskid);
 					sbb.Append("|owner:");
@@ -692,7 +704,7 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 						sb.Append(taskstatus.currentrunningstatus[key]);
 					}
 					sb.Append("|percent:");
-					int p = taskstatus.TestResult.Count*100/taskstatus.totaltestcasesnumber;
+					int p = (taskstatus.TestResult.Count + taskstatus.insertedresults)*100/taskstatus.totaltestcasesnumber;
 					sb.Append(p);
 				}
 				result = sb.ToString();
@@ -758,7 +770,7 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 		/// <summary>
 		/// execute when the assignTestcase command coming from client;
 		/// command format: 
-		/// assignTestCases testcase:name|type:(testcases or feature)|testcases:all|2,4,5,6 or testfeature:featurename|mode:(redundant or )|interval:seconds|count:5|host:hostslist
+		/// assignTestCases testcase:name|type:(testcases or feature)|testcases:all|2,4,5,6 or testfeature:featurename|mode:(redundant or )|interval:minutes|count:5|host:hostslist
 		/// </summary>
 		/// <returns></returns>
 		private TaskInfo AssignTestCases(string testcaseinfo)
@@ -882,6 +894,7 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 				taskinfo.owner = owner;
 				this.tasks.AddTask(taskinfo);
 			}
+			dr.Close();
 			return taskinfo;
 		}
 
@@ -1101,6 +1114,8 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 			public string status = "idle";
 			public string mode = "distributed";
 			public int totaltestcasesnumber = 0;
+			//results already inserted into TestResultTable and cleared from TestResult
+			public int insertedresults = 0;
 			public int lasttestcase = 0;
 			public TimeSpan interval = new TimeSpan();
 			//store the complete history of each testcase in each host
@@ -1309,12 +1324,15 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 			public ClientInfo GetClient(string hostname)
 			{
 				ClientInfo res = null;
-				foreach(ClientInfo ci in this.clients)
+				lock(objClientLock)
 				{
-					if(string.Compare(hostname,ci.hostname,true) == 0)
+					foreach(ClientInfo ci in this.clients)
 					{
-						res = ci;
-						break;
+						if(string.Compare(hostname,ci.hostname,true) == 0)
+						{
+							res = ci;
+							break;
+						}
 					}
 				}
 				return res;

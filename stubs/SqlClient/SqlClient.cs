@@ -120,6 +120,13 @@ namespace System.Data.SqlClient
 		{
 			return ++current < rows.Count;
 		}
+		/// <summary>
+		/// the rows were read and the connection closed by ExecuteReader; this drops the rows.
+		/// </summary>
+		public void Close()
+		{
+			rows.Clear();
+		}
 		public object this[int i]
 		{
 			get

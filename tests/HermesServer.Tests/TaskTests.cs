@@ -1,4 +1,9 @@
 using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using Xunit;
 
 namespace Calranex.Automation.Test.Solution.HermesServer.Tests
@@ -23,6 +28,42 @@ namespace Calranex.Automation.Test.Solution.HermesServer.Tests
 				Hermes.WaitFor(() => hermes.Send(20481, "list").EndsWith("|occupied@False"));
 				Assert.Equal("1:pass,2:fail,3:pass", Hermes.Results(taskid));
 				Assert.NotNull(Hermes.Scalar(enddate, taskid));
+			}
+		}
+
+		[Fact]
+		public void ATaskOfMoreThanAHundredRunsFinishes()
+		{
+			using(Hermes hermes = new Hermes(true))
+			{
+				int taskid = hermes.Assign("many", "value:" + String.Join(",", Enumerable.Repeat("1", 101)));
+				hermes.Send(20481, "assignclients owner:many|clients:" + Hermes.host);
+				Hermes.WaitFor(() => hermes.Send(20481, "query owner:many") == "query status:complete");
+				Assert.Equal(101L, Hermes.Scalar("select count(*) from TestResultTable where trTesttaskid = @value", taskid));
+				Assert.NotNull(Hermes.Scalar(enddate, taskid));
+			}
+		}
+
+		[Fact]
+		public void AResultForAStoppedTaskIsDropped()
+		{
+			using(Hermes hermes = new Hermes(false))
+			{
+				TcpListener host = new TcpListener(IPAddress.Loopback, 20495);
+				host.Start();
+				hermes.Send(20481, "ping host:localhost|port:20495|stopport:20496");
+				int taskid = hermes.Assign("late", "value:1");
+				hermes.Send(20481, "assignclients owner:late|clients:localhost");
+				using(Socket run = host.AcceptSocket())
+				{
+					Assert.StartsWith("run assembly:SampleTests.dll|taskid:" + taskid, new StreamReader(new NetworkStream(run)).ReadToEnd());
+					Assert.Equal("stop taskid:" + taskid, hermes.Send(20482, "stop taskid:" + taskid));
+					run.Send(Encoding.UTF8.GetBytes(String.Format("runresult|taskid:\r\n{0}\r\n\r\nid:\r\n1\r\n\r\nhost:\r\nlocalhost\r\n\r\nresult:\r\npass", taskid)));
+				}
+				host.Stop();
+				System.Threading.Thread.Sleep(1000);
+				Assert.False(hermes.server.HasExited);
+				Assert.Null(Hermes.Results(taskid));
 			}
 		}
 
