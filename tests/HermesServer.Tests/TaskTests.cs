@@ -39,7 +39,7 @@ namespace Calranex.Automation.Test.Solution.HermesServer.Tests
 				int taskid = hermes.Assign("many", "value:" + String.Join(",", Enumerable.Repeat("1", 101)));
 				hermes.Send(20481, "assignclients owner:many|clients:" + Hermes.host);
 				Hermes.WaitFor(() => hermes.Send(20481, "query owner:many") == "query status:complete");
-				Assert.Equal(101L, Hermes.Scalar("select count(*) from TestResultTable where trTesttaskid = @value", taskid));
+				Assert.Equal(String.Join(",", Enumerable.Repeat("1:pass", 101)), Hermes.Results(taskid));
 				Assert.NotNull(Hermes.Scalar(enddate, taskid));
 			}
 		}
