@@ -18,7 +18,7 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 	class HermesServer
 	{
 		private int listeningport = 20481;//port 20481 is the default listening port for normal message.
-		private int stoplisteninigport = 20482;//this port is dedicated to stop request message.
+		private int stoplisteningport = 20482;//this port is dedicated to stop request message.
 		internal Hashtable testcaseinfo = new Hashtable();
 		public TaskInfoCollection tasks = new TaskInfoCollection();
 		public ClientInfoCollection clients = new ClientInfoCollection();
@@ -46,7 +46,7 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 			}
 			if(stoplistenport != null)
 			{
-				stoplisteninigport = int.Parse(stoplistenport);
+				stoplisteningport = int.Parse(stoplistenport);
 			}
 		}
 		
@@ -96,8 +96,8 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 
 		private void UpdateAssemblyInfo(string directory, string path, DateTime lastModify)
 		{
-			Assembly ass = Assembly.LoadFile(Path.Combine(directory,path));
-			Type[] ts = ass.GetTypes();
+			Assembly assembly = Assembly.LoadFile(Path.Combine(directory,path));
+			Type[] ts = assembly.GetTypes();
 			string featurename = "";
 			int tfid = 0;
 			foreach(Type t in ts)
@@ -162,14 +162,14 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 		{
 			TempSql temp = new TempSql();
 			SqlDataReader dr = temp.ExecuteSqlReader(@"select * from testcasetable with(nolock) inner join testfeaturetable with(nolock) on testcasetable.tcFeatureId = testfeaturetable.tfId", new Hashtable());
-			string assembla = "";
+			string lastassembly = "";
 			TestCaseInfo newtc = null;
 			while(dr.Read())
 			{
-				if(string.Compare(assembla, (string)dr["tfName"], true)!= 0)
+				if(string.Compare(lastassembly, (string)dr["tfName"], true)!= 0)
 				{
 					newtc = new TestCaseInfo((string)dr["tfAssemblyName"],(string)dr["tfName"]);
-					assembla = (string)dr["tfAssemblyName"];
+					lastassembly = (string)dr["tfAssemblyName"];
 				}
 				testcaseinfo.Add((int)dr["tcId"],newtc);
 			}
@@ -207,7 +207,7 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 		}
 		private void StartStopListenerProc()
 		{
-			stoplistener.port = stoplisteninigport;
+			stoplistener.port = stoplisteningport;
 			stoplistener.OnReceived = new SocketServer.ReceivedHandler(this.OnStopReceive);
 			stoplistener.Listen();
 		}
@@ -465,25 +465,25 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 					}
 					else
 					{
-						string complete, historyhost;
-						bool bUlimited = 1 == taskinstance.times;
+						string complete, historytestcase;
+						bool bLimitReached = 1 == taskinstance.times;
 						
 						if(taskinstance.completeHistory.ContainsKey(complete = string.Format("{0}@{1}", htResult["trTestid"], htResult["trTesthost"])))
 						{
 							int executedtimes = (int)taskinstance.completeHistory[complete];
-							bUlimited = (executedtimes == taskinstance.times);
+							bLimitReached = (executedtimes == taskinstance.times);
 						}
-						if(bUlimited)
+						if(bLimitReached)
 						{
 							foreach(string temphistory in taskinstance.completeHistory.Keys)
 							{
 								complete = temphistory;
 								string[] strs = temphistory.Split('@');
-								historyhost = strs[0];
+								historytestcase = strs[0];
 								int times = (int)taskinstance.completeHistory[complete];
-								if(int.Parse(historyhost) > testCaseid)
+								if(int.Parse(historytestcase) > testCaseid)
 								{
-									dt.testcase = int.Parse(historyhost);
+									dt.testcase = int.Parse(historytestcase);
 									break;
 								}
 
@@ -763,7 +763,7 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 			sbb.Append("|port:");
 			sbb.Append(this.listeningport);
 			sbb.Append("|stopport:");
-			sbb.Append(this.stoplisteninigport);
+			sbb.Append(this.stoplisteningport);
 			result = sbb.ToString();
 			return result;
 		}
@@ -773,9 +773,9 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 		/// assignTestCases testcase:name|type:(testcases or feature)|testcases:all|2,4,5,6 or testfeature:featurename|mode:(redundant or )|interval:minutes|count:5|host:hostslist
 		/// </summary>
 		/// <returns></returns>
-		private TaskInfo AssignTestCases(string testcaseinfo)
+		private TaskInfo AssignTestCases(string assigninfo)
 		{
-			string[] res = testcaseinfo.Split('|');
+			string[] res = assigninfo.Split('|');
 			string type = "testcases";
 			string taskname = "";
 			TaskInfo task = null;
@@ -853,9 +853,9 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 		}
 		private void AssignTestCase(Hashtable testcases, ref ArrayList targets)
 		{
-			foreach(int str in testcases.Keys)
+			foreach(int testcaseid in testcases.Keys)
 			{
-				targets.Add(str);
+				targets.Add(testcaseid);
 			}
 		}
 		/// <summary>
@@ -863,11 +863,11 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 		/// </summary>
 		private void AssignTestCase(string[] features, Hashtable testcases, ref ArrayList targets)
 		{
-			foreach(int str in testcases.Keys)
+			foreach(int testcaseid in testcases.Keys)
 			{
-				if(Array.IndexOf(features, ((TestCaseInfo)testcases[str]).friendlyname) > -1)
+				if(Array.IndexOf(features, ((TestCaseInfo)testcases[testcaseid]).friendlyname) > -1)
 				{
-					targets.Add(str);
+					targets.Add(testcaseid);
 				}
 			}
 		}
@@ -1209,12 +1209,12 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 			}
 			public void AddTask(int taskid, string owner, Queue testcases, ArrayList hosts)
 			{
-				TaskInfo sqi = new TaskInfo();
-				sqi.taskid = taskid;
-				sqi.owner = owner;
-				sqi.testcaseslist = testcases;
-				sqi.hosts = hosts;
-				AddTask(sqi);
+				TaskInfo taskinfo = new TaskInfo();
+				taskinfo.taskid = taskid;
+				taskinfo.owner = owner;
+				taskinfo.testcaseslist = testcases;
+				taskinfo.hosts = hosts;
+				AddTask(taskinfo);
 			}
 
 			public void RemoveTaskById(int taskid)
