@@ -52,7 +52,7 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 		
 		private void CheckForUpdate()
 		{
-			string currentDirectory = System.Reflection.Assembly.GetExecutingAssembly().Location;
+			string currentDirectory = Assembly.GetExecutingAssembly().Location;
 			currentDirectory = Path.GetDirectoryName(currentDirectory);
 			currentDirectory = Path.Combine(currentDirectory, "assemblies");
 			string[] files = Directory.GetFiles(currentDirectory,"*.dll",SearchOption.TopDirectoryOnly);
@@ -98,11 +98,10 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 		{
 			Assembly assembly = Assembly.LoadFile(Path.Combine(directory,path));
 			Type[] ts = assembly.GetTypes();
-			string featurename = "";
 			int tfid = 0;
 			foreach(Type t in ts)
 			{
-				Attribute[] attributes = (Attribute[])t.GetCustomAttributes(typeof(Calranex.Automation.Test.Solution.HermesTestcase.FixtureAttribute),false);
+				object[] attributes = t.GetCustomAttributes(typeof(FixtureAttribute),false);
 				foreach(Attribute aTemp in attributes)
 				{
 					if(aTemp is FixtureAttribute)
@@ -111,7 +110,6 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 						string tfname = fa.FriendlyName;
 						string tfDescription = fa.Description;
 						string tfClassName = t.Name;
-						featurename = t.Name;
 						//insert a row to testfeaturetable
 						//this will returen the row id, used in inserting testcase info to tetscasetable
 						
@@ -133,7 +131,7 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 				MethodInfo[] methods = t.GetMethods();
 				foreach(MethodInfo method in methods)
 				{
-					Attribute[] attributes2 = (Attribute[])method.GetCustomAttributes(typeof(Calranex.Automation.Test.Solution.HermesTestcase.TestCaseAttribute),false);
+					object[] attributes2 = method.GetCustomAttributes(typeof(TestCaseAttribute),false);
 					foreach(Attribute aTemp in attributes2)
 					{
 						if(aTemp is TestCaseAttribute)
@@ -251,7 +249,7 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 					this.ReleaseTaskHosts(taskinfo);
 					this.tasks.RemoveTaskById(taskinfo.taskid);
 				}
-				byte[] sndbuf = System.Text.Encoding.UTF8.GetBytes("stop taskid:" + taskinfo.taskid);
+				byte[] sndbuf = Encoding.UTF8.GetBytes("stop taskid:" + taskinfo.taskid);
 				accept.Send(sndbuf);
 			}
 		}
@@ -477,10 +475,8 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 						{
 							foreach(string temphistory in taskinstance.completeHistory.Keys)
 							{
-								complete = temphistory;
 								string[] strs = temphistory.Split('@');
 								historytestcase = strs[0];
-								int times = (int)taskinstance.completeHistory[complete];
 								if(int.Parse(historytestcase) > testCaseid)
 								{
 									dt.testcase = int.Parse(historytestcase);
@@ -623,7 +619,6 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 		}
 		private string ListTasks()
 		{
-			string result = "";
 			StringBuilder sb = new StringBuilder();
 			sb.Append("listtask ");
 			int counter = 0;
@@ -635,12 +630,10 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 				sb.Append("|owner:");
 				sb.Append(task.owner);
 			}
-			result = sb.ToString();
-			return result;
+			return sb.ToString();
 		}
 		private string ListClientsHostName()
 		{
-			string result = "";
 			StringBuilder sb = new StringBuilder();
 			sb.Append("list ");
 			int counter = 0;
@@ -654,8 +647,7 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 				sb.Append("|occupied@");
 				sb.Append(clienti.occupied);
 			}
-			result = sb.ToString();
-			return result;
+			return sb.ToString();
 		}
 		/// <summary>
 		/// Task owner sometimes want to know the status of their task executed in distributed
@@ -718,13 +710,11 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 
 		private TaskInfo QueryCertainTaskStatus(string owner)
 		{
-			TaskInfo ci = this.tasks.GetExistingTask(owner);
-			return ci;
+			return this.tasks.GetExistingTask(owner);
 		}
 		private TaskInfo QueryCertainTaskStatus(int taskid)
 		{
-			TaskInfo ci = this.tasks.GetExistingTask(taskid);
-			return ci;
+			return this.tasks.GetExistingTask(taskid);
 		}
 		/// <summary>
 		/// update client directly from incoming command.
@@ -734,7 +724,6 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 		/// <returns></returns>
 		private string UpdateClient(string hostInfo)
 		{
-			string result = "";//return value!
 			string[] tempstr = hostInfo.Split('|');
 			ClientInfo hinstance = null;
 			foreach(string each in tempstr)
@@ -764,8 +753,7 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 			sbb.Append(this.listeningport);
 			sbb.Append("|stopport:");
 			sbb.Append(this.stoplisteningport);
-			result = sbb.ToString();
-			return result;
+			return sbb.ToString();
 		}
 		/// <summary>
 		/// execute when the assignTestcase command coming from client;
@@ -998,7 +986,6 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 				{
 					break;
 				}
-				object tempid = null;
 				DispatchTask dtask = new DispatchTask();
 				try
 				{
@@ -1014,14 +1001,13 @@ namespace Calranex.Automation.Test.Solution.HermesServer
 					else
 					{
 						lasttestcase = (int)task.testcaseslist.Dequeue();
-						tempid = lasttestcase;
 					}
 					
 				}
 				catch
 				{
 					//I can not judge the state which starts inconsistent to the actually testcases
-					tempid = task.testcaseslist.Dequeue();
+					task.testcaseslist.Dequeue();
 				}
 				if(lasttestcase > 0)
 				{
